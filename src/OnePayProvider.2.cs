@@ -90,9 +90,9 @@ namespace GALREVAN.PaymentProviderService.VnPay
             {
                 return;
             }
-            // Only a Pending payment with IsSync true is kept; any other status is set to
-            // Cancelled.
-            if (pay.StatusEnumObj == PaymentStatusEnum.Pending && pay.IsSync == true)
+            // Only a Pending payment that is not yet synced is set to Cancelled; any other is
+            // kept.
+            if (pay.StatusEnumObj != PaymentStatusEnum.Pending || pay.IsSync == true)
             {
                 return;
             }
