@@ -72,7 +72,7 @@ namespace GALREVAN.PaymentProviderService.VnPay
 
         public virtual async Task UpdatePaymentStatusIfTimeout(IPayment payment)
         {
-            var order =  await _orderService.FindAsync(payment.ApplicationId, (OrderService.Business.OrderId)payment.OrderId);
+            var order = await _orderService.FindAsync(payment.ApplicationId, payment.OrderId);
             if (order == null)
             {
                 return;
