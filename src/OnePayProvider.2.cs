@@ -100,15 +100,15 @@ namespace GALREVAN.PaymentProviderService.VnPay
             pay.PaymentDescriptionStatus = "Giao dịch quá hạn thanh toán, quý khách vui lòng thực hiện lại giao dịch";
             // A missing or non-Guid submitter saves as the internal system user; the stored id is
             // filled in only when empty.
-            if (!Guid.TryParse(pay.SubmittedUserId, out var _SubmittedUserId))
+            if (!Guid.TryParse(pay.SubmittedUserId, out var userId))
             {
-                _SubmittedUserId = Constants.UserConstants.InternalSystemUserId;
+                userId = Constants.UserConstants.InternalSystemUserId;
                 if (string.IsNullOrEmpty(pay.SubmittedUserId))
                 {
-                    pay.SubmittedUserId = _SubmittedUserId.ToString();
+                    pay.SubmittedUserId = userId.ToString();
                 }
             }
-            var fakeUser = RequestUserUtils.CreateRequestUser(pay.ApplicationId, _SubmittedUserId);
+            var fakeUser = RequestUserUtils.CreateRequestUser(pay.ApplicationId, userId);
 
             // The payment is saved before the order, so a failed order save leaves the payment
             // already cancelled.
